@@ -50,7 +50,7 @@ namespace MuLauncher.Tests
             string client = CrashLogs(out _);
             var before = Directory.GetFiles(client, "*", SearchOption.AllDirectories);
 
-            var config = StubServer.ConfigFor("http://127.0.0.1:" + StubServer.FreePort() + "/");
+            var config = StubServer.ConfigFor(StubServer.FreePort());
             Assert.Equal(0, await CrashReporter.UploadPendingAsync(config, client));
 
             Assert.Equal(before, Directory.GetFiles(client, "*", SearchOption.AllDirectories));

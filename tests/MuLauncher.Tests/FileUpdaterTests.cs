@@ -68,7 +68,7 @@ namespace MuLauncher.Tests
             StubServer.Write(client, "main.ini", "velho");
             var reports = new Reports();
 
-            await new FileUpdater(StubServer.ConfigFor("http://127.0.0.1:" + StubServer.FreePort() + "/"), client).RunAsync(reports);
+            await new FileUpdater(StubServer.ConfigFor(StubServer.FreePort()), client).RunAsync(reports);
 
             Assert.Equal("Não foi possível checar atualizações. Jogue por sua conta e risco.", reports.Last().Status);
             Assert.Equal(new[] { "main.ini" }, Directory.GetFiles(client).Select(Path.GetFileName));

@@ -65,8 +65,8 @@ namespace MuLauncher.Tests
                 File.Copy(StubServer.RepoFile("stubs/main.exe"), Path.Combine(client, "main.exe"));
                 StubServer.Write(client, @"Data\news.txt", "antigas");
                 StubServer.Write(client, @"Scripts\LangEnglish.reg",
-                    "[HKEY_CURRENT_USER\\Software\\MuLauncherTests]\r\n\"Language\"=\"Eng\"\r\n");
-                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\MuLauncherTests", false);
+                    "[HKEY_CURRENT_USER\\" + RegistryTests.TestKey + "]\r\n\"Language\"=\"Eng\"\r\n");
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(RegistryTests.TestKey, false);
                 RegistryTests.SetInstallDir(client);
                 try
                 {
@@ -92,7 +92,7 @@ namespace MuLauncher.Tests
         public void Window_WithoutClientSaysSoAndKeepsJogarDisabled()
         {
             RegistryTests.SetInstallDir(null);
-            var window = Open(StubServer.ConfigFor(""));
+            var window = Open(StubServer.ConfigFor(StubServer.FreePort()));
 
             var status = (string)window.Form.Invoke(new Func<string>(() => window.Form.Controls.OfType<Label>().Single().Text));
             bool playEnabled = window.PlayEnabled;

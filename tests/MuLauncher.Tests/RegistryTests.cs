@@ -7,7 +7,7 @@ namespace MuLauncher.Tests
 {
     public class RegistryTests
     {
-        private const string TestKey = @"Software\MuLauncherTests";
+        internal const string TestKey = @"Software\MuLauncherTests";
 
         /// <summary>Saves (or, with null, removes) the client folder as the installer leaves it.</summary>
         internal static void SetInstallDir(string dir)

@@ -23,7 +23,7 @@ namespace MuLauncher.Tests
         public StubServer()
         {
             int port = FreePort();
-            Config = ConfigFor("http://127.0.0.1:" + port + "/");
+            Config = ConfigFor(port);
             _process = Process.Start(new ProcessStartInfo("python3",
                 $"\"{RepoFile("stubs/server.py")}\" \"{Root}\" --port {port} --key {Key}")
             { UseShellExecute = false, RedirectStandardError = true });
@@ -35,13 +35,14 @@ namespace MuLauncher.Tests
             }
         }
 
-        public static LauncherConfig ConfigFor(string url) => new LauncherConfig
+        /// <summary>The launcher's settings for a server on this loopback port.</summary>
+        public static LauncherConfig ConfigFor(int port) => new LauncherConfig
         {
-            UpdateUrl = url,
+            UpdateUrl = "http://127.0.0.1:" + port + "/",
             FileListName = "filelist.txt",
             PatchZipName = "patch.zip",
             ZipPatchMinFiles = 5,
-            CrashUploadUrl = url + "crash",
+            CrashUploadUrl = "http://127.0.0.1:" + port + "/crash",
             CrashUploadKey = Key,
             GameExePath = "main.exe",
         };
