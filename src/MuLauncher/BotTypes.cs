@@ -97,12 +97,18 @@ namespace MuLauncher
                 pending = leftover; // only the files the package could not deliver
             }
 
+            int failed = 0;
             using (var client = new System.Net.WebClient())
             {
                 for (int i = 0; i < pending.Count; i++)
                 {
                     var entry = pending[i];
                     string localPath = Path.Combine(_clientDir, entry.RelativePath);
+                    if (!IsInsideClient(localPath))
+                    {
+                        failed++; // never written outside the client folder
+                        continue;
+                    }
                     Directory.CreateDirectory(Path.GetDirectoryName(localPath) ?? _clientDir);
                     string url = CombineUrl(_settings.UpdateUrl, entry.RelativePath);
                     string tempPath = localPath + ".part";
@@ -117,6 +123,7 @@ namespace MuLauncher
                     }
                     catch
                     {
+                        failed++;
                         if (File.Exists(tempPath)) File.Delete(tempPath);
                     }
 
@@ -129,7 +136,12 @@ namespace MuLauncher
                 }
             }
 
-            progress.Report(new UpdateProgress { Percent = 100, Status = "Os arquivos estão atualizados, bom jogo!" });
+            progress.Report(new UpdateProgress
+            {
+                Percent = 100,
+                Status = failed == 0 ? "Os arquivos estão atualizados, bom jogo!"
+                    : string.Format("Não foi possível baixar {0} arquivo(s). Jogue por sua conta e risco.", failed),
+            });
         }
 
         /// <summary>
@@ -168,6 +180,7 @@ namespace MuLauncher
                     {
                         if (string.IsNullOrEmpty(item.Name)) continue; // directory entries
                         string dest = Path.Combine(_clientDir, item.FullName.Replace('/', Path.DirectorySeparatorChar));
+                        if (!IsInsideClient(dest)) continue; // never extracted outside the client folder
                         Directory.CreateDirectory(Path.GetDirectoryName(dest) ?? _clientDir);
                         item.ExtractToFile(dest, true);
                     }
@@ -230,6 +243,12 @@ namespace MuLauncher
             }
 
             return result;
+        }
+
+        private bool IsInsideClient(string path)
+        {
+            string root = Path.GetFullPath(_clientDir.Replace('\\', Path.DirectorySeparatorChar)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar)).StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 
         private static string ComputeMd5(string path)

@@ -38,7 +38,7 @@ namespace MuLauncher.Tests
         }
 
         [Fact]
-        public async Task RunAsync_TakesManyFilesFromThePatchZipAndTheRestOneByOne()
+        public async Task RunAsync_TakesManyFilesFromThePatchZipAndTheRestOneByOne_InsideTheClientFolder()
         {
             using (var server = new StubServer())
             {
@@ -52,12 +52,19 @@ namespace MuLauncher.Tests
                     File.Delete(path); // only the zip delivers these
                 }
                 ZipFile.CreateFromDirectory(zipped, Path.Combine(server.Root, "patch.zip"));
-                string client = StubServer.TempDir();
+                // Neither the zip nor the file list may put a file beside the client folder.
+                using (var zip = ZipFile.Open(Path.Combine(server.Root, "patch.zip"), ZipArchiveMode.Update))
+                using (var writer = new StreamWriter(zip.CreateEntry("../fora-zip.txt").Open()))
+                    writer.Write("de fora");
+                StubServer.Write(server.Root, "fora.txt", "de fora");
+                File.AppendAllText(Path.Combine(server.Root, "filelist.txt"), @"..\fora.txt|7|" + Environment.NewLine);
+                string parent = StubServer.TempDir(), client = Path.Combine(parent, "cliente");
 
                 await new FileUpdater(server.Config, client).RunAsync(new Reports());
 
                 foreach (string name in names)
                     Assert.Equal("conteudo de " + name, File.ReadAllText(Path.Combine(client, name.Replace('\\', '/'))));
+                Assert.Equal(new[] { "cliente" }, Directory.GetFileSystemEntries(parent).Select(Path.GetFileName));
             }
         }
 
