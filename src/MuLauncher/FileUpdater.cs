@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
 using System.IO.Compression;
-using System.Windows.Forms;
+using System.Net;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using Microsoft.Win32;
 
 namespace MuLauncher
 {
@@ -32,7 +34,7 @@ namespace MuLauncher
             _clientDir = clientDir;
         }
 
-        public async System.Threading.Tasks.Task RunAsync(IProgress<UpdateProgress> progress)
+        public async Task RunAsync(IProgress<UpdateProgress> progress)
         {
             if (string.IsNullOrWhiteSpace(_settings.UpdateUrl))
             {
@@ -98,7 +100,7 @@ namespace MuLauncher
             }
 
             int failed = 0;
-            using (var client = new System.Net.WebClient())
+            using (var client = new WebClient())
             {
                 for (int i = 0; i < pending.Count; i++)
                 {
@@ -149,7 +151,7 @@ namespace MuLauncher
         /// Returns whichever files are still out of date afterwards, so the
         /// per-file downloader can pick those up.
         /// </summary>
-        private async System.Threading.Tasks.Task<List<FileEntry>> TryDownloadZipPackageAsync(
+        private async Task<List<FileEntry>> TryDownloadZipPackageAsync(
             List<FileEntry> pending, IProgress<UpdateProgress> progress)
         {
             string url = CombineUrl(_settings.UpdateUrl, _settings.PatchZipName);
@@ -163,7 +165,7 @@ namespace MuLauncher
                     Status = string.Format("Baixando pacote de atualização ({0} arquivo(s))...", pending.Count),
                 });
 
-                using (var client = new System.Net.WebClient())
+                using (var client = new WebClient())
                 {
                     client.DownloadProgressChanged += (s, e) => progress.Report(new UpdateProgress
                     {
@@ -174,7 +176,7 @@ namespace MuLauncher
                 }
 
                 progress.Report(new UpdateProgress { Percent = 100, Status = "Extraindo atualização..." });
-                using (var archive = System.IO.Compression.ZipFile.OpenRead(tempZip))
+                using (var archive = ZipFile.OpenRead(tempZip))
                 {
                     foreach (var item in archive.Entries)
                     {
@@ -218,12 +220,12 @@ namespace MuLauncher
             }
         }
 
-        private async System.Threading.Tasks.Task<List<FileEntry>> DownloadFileListAsync()
+        private async Task<List<FileEntry>> DownloadFileListAsync()
         {
             string url = CombineUrl(_settings.UpdateUrl, _settings.FileListName);
             var result = new List<FileEntry>();
 
-            using (var client = new System.Net.WebClient())
+            using (var client = new WebClient())
             {
                 string raw = await client.DownloadStringTaskAsync(new Uri(url));
                 var lines = raw.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
@@ -253,7 +255,7 @@ namespace MuLauncher
 
         private static string ComputeMd5(string path)
         {
-            using (var md5 = System.Security.Cryptography.MD5.Create())
+            using (var md5 = MD5.Create())
             using (var stream = File.OpenRead(path))
             {
                 return BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "");
@@ -286,8 +288,8 @@ namespace MuLauncher
                 return here;
             }
 
-            string saved = ReadRegistry(Microsoft.Win32.Registry.CurrentUser)
-                        ?? ReadRegistry(Microsoft.Win32.Registry.LocalMachine);
+            string saved = ReadRegistry(Registry.CurrentUser)
+                        ?? ReadRegistry(Registry.LocalMachine);
             if (HasGame(saved, gameExe)) return saved;
 
             return null;
@@ -302,7 +304,7 @@ namespace MuLauncher
         {
             try
             {
-                using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegKey))
+                using (var key = Registry.CurrentUser.CreateSubKey(RegKey))
                     key?.SetValue(RegValue, dir.TrimEnd('\\') + "\\");
             }
             catch
@@ -311,7 +313,7 @@ namespace MuLauncher
             }
         }
 
-        private static string ReadRegistry(Microsoft.Win32.RegistryKey hive)
+        private static string ReadRegistry(RegistryKey hive)
         {
             try
             {
