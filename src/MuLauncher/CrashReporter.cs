@@ -205,7 +205,7 @@ namespace MuLauncher
                 ["os64"] = Environment.Is64BitOperatingSystem ? "true" : "false",
             };
 
-            // Which client build the visitor is actually on.
+            // Which client build the player is actually on.
             Try(() =>
             {
                 using (var k = Registry.CurrentUser.OpenSubKey(@"Software\IxbeLia"))
